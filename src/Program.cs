@@ -76,7 +76,6 @@ internal static class TalnenexGridHelper
                     if (payload == null) continue;
                     payload.TryGetValue("id", out id);
                     string command = payload.ContainsKey("command") ? Convert.ToString(payload["command"]) : "";
-                    object requestId = id;
                     form.BeginInvoke(new Action(delegate ()
                     {
                         try
@@ -86,10 +85,10 @@ internal static class TalnenexGridHelper
                             if (command == "set") form.SetPids(payload.ContainsKey("pids") ? payload["pids"] as ArrayList ?? new ArrayList((object[])payload["pids"]) : new ArrayList());
                             else if (command != "status" && command != "stop") throw new InvalidOperationException("Invalid grid command.");
                             // Stop replies with the last status before the form shuts down.
-                            Reply(requestId, true, form.Status());
+                            Reply(id, true, form.Status());
                             if (command == "stop") form.Shutdown();
                         }
-                        catch { Reply(requestId, false, new Dictionary<string, object>()); }
+                        catch { Reply(id, false, new Dictionary<string, object>()); }
                     }));
                     // After stop no further input is read; shutdown runs on the UI thread.
                     if (command == "stop") return;
