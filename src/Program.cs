@@ -244,12 +244,12 @@ internal static class TalnenexGridHelper
         protected override void OnPaint(PaintEventArgs e)
         {
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
-            using (Pen active = new Pen(Color.FromArgb(255, 218, 103)))
+            using (Pen line = new Pen(Color.FromArgb(255, 218, 103)))
             using (SolidBrush backdrop = new SolidBrush(Color.FromArgb(20, 18, 28)))
             using (SolidBrush foreground = new SolidBrush(Color.FromArgb(255, 243, 184)))
             {
-                for (int x = 0; x < Width; x += 50) e.Graphics.DrawLine(active, x, 0, x, Height);
-                for (int y = 0; y < Height; y += 50) e.Graphics.DrawLine(active, 0, y, Width, y);
+                for (int x = 0; x < Width; x += 50) e.Graphics.DrawLine(line, x, 0, x, Height);
+                for (int y = 0; y < Height; y += 50) e.Graphics.DrawLine(line, 0, y, Width, y);
                 // Labels are drawn after all lines so no line crosses a label.
                 for (int x = 0; x < Width; x += 50) DrawLabel(e.Graphics, x.ToString(), x + 2, 2, backdrop, foreground);
                 // Row labels start at 50 because the top-left corner already shows the column
